@@ -209,7 +209,7 @@ namespace WXJS_SDK
                 // WebException.
                 if (t_result != "-1")
                 {
-                    Dictionary<object, object> values = JavaScriptConvert.DeserializeObject<Dictionary<object, object>>(t_result);
+                    Dictionary<object, object> values = JsonConvert.DeserializeObject<Dictionary<object, object>>(t_result);
                     if (values.ContainsKey("ticket"))
                     {
                         string t_token = values["ticket"].ToString();
@@ -247,7 +247,7 @@ namespace WXJS_SDK
                 string t_result = HttpRequestData(url, paras);
                 if(t_result != "-1")
                 {
-                    Dictionary<Object, object> values = JavaScriptConvert.DeserializeObject<Dictionary<object, object>>(t_result);
+                    Dictionary<Object, object> values = JsonConvert.DeserializeObject<Dictionary<object, object>>(t_result);
                     if(values.ContainsKey("access_token"))
                     {
                         string t_token = values["access_token"].ToString();
