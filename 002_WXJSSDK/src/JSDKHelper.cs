@@ -202,7 +202,7 @@ namespace WXJS_SDK
             }
             else
             {
-                string url = "https://api.weixin.qq.com/cgi-bin/ticket/getticket";
+                string url = (Environment.GetEnvironmentVariable("WX_API_URL") ?? "https://api.weixin.qq.com") + "/cgi-bin/ticket/getticket";
                 string paras = "access_token=" + token + "&type=jsapi";
                 string t_result = HttpRequestData(url, paras);
                 // "-1" is the marker HttpRequestData returns when the request throws a
@@ -234,7 +234,7 @@ namespace WXJS_SDK
         /// <returns></returns>
         public static string GetToKen(string appId, string secret)
         {
-            string url = "https://api.weixin.qq.com/cgi-bin/token";
+            string url = (Environment.GetEnvironmentVariable("WX_API_URL") ?? "https://api.weixin.qq.com") + "/cgi-bin/token";
             string paras = string.Format("grant_type={0}&appid={1}&secret={2}", "client_credential", appId, secret);
             // The cache is keyed only by name, so a token cached for one appId is returned for any
             // other appId too.
