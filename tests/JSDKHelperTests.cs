@@ -34,14 +34,16 @@ namespace WXJS_SDK.Tests
         }
 
         [Fact]
-        public void ThePageShowsTheSignedValuesAndTheHost()
+        public void ThePageShowsTheValuesSignedOverItsAddressAndTheHost()
         {
             string page = new WebClient().DownloadString("http://127.0.0.1:8080/AppData/WebForm.aspx");
             Assert.Contains("appId: '" + AppId + "'", page);
             long timestamp = long.Parse(Regex.Match(page, @"timestamp: (\d+)").Groups[1].Value);
             Assert.InRange(timestamp, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            Assert.Matches("nonceStr: '[A-Za-z0-9]{26}'", page);
-            Assert.Matches("signature: '[0-9a-f]{40}'", page);
+            string nonce = Regex.Match(page, "nonceStr: '([A-Za-z0-9]{26})'").Groups[1].Value;
+            // The stand-in hands out one ticket until it expires, so this is the site's ticket.
+            string ticket = JSDKHelper.GetTicketStr(JSDKHelper.GetToKen(AppId, Secret));
+            Assert.Contains("signature: '" + JSDKHelper.Sha1("jsapi_ticket=" + ticket + "&noncestr=" + nonce + "&timestamp=" + timestamp + "&url=https://shop.example/AppData/WebForm.aspx") + "'", page);
             Assert.Contains("Url: 127.0.0.1<", page);
         }
 
