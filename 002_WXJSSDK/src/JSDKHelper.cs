@@ -107,7 +107,7 @@ namespace WXJS_SDK
             // letters or digits. Each call creates a new Random seeded from the clock.
             for (var i = 0; i < length; i++)
             {
-                str = str + chars[rad.Next(chars.Length - 1)];
+                str = str + chars[rad.Next(chars.Length)];
             }
             return str;
         }
@@ -292,10 +292,12 @@ namespace WXJS_SDK
                 stream.Write(data, 0, data.Length);
                 stream.Close();              
                
-                HttpWebResponse rep = req.GetResponse() as HttpWebResponse;
-                StreamReader reader = new StreamReader(rep.GetResponseStream(), System.Text.Encoding.UTF8);
-                // The whole reply is read as UTF-8 text; callers parse it as JSON.
-                return reader.ReadToEnd();
+                using (HttpWebResponse rep = req.GetResponse() as HttpWebResponse)
+                using (StreamReader reader = new StreamReader(rep.GetResponseStream(), System.Text.Encoding.UTF8))
+                {
+                    // The whole reply is read as UTF-8 text; callers parse it as JSON.
+                    return reader.ReadToEnd();
+                }
              }
             catch (WebException ex)
             {
