@@ -6,7 +6,7 @@
 # STUB_SECRET=... starts the stand-in with another secret than Web.config's.
 set -eu
 cd "$(dirname "$0")"
-site=$PWD/001_WebApplication
+site=$PWD/WebApplication
 setting() { sed -n "s/.*key=\"$1\" value=\"\([^\"]*\)\".*/\1/p" "$site/Web.config"; }
 export WX_API_URL=http://127.0.0.1:9100 WX_APP_ID=$(setting AppId) WX_APP_SECRET=$(setting AppSecret)
 dotnet build --nologo -v q
