@@ -63,7 +63,7 @@ namespace WXJS_SDK
             // 621355968000000000 is the tick count of the Unix epoch, and a tick is 100 ns, so
             // dividing by 10^7 gives whole Unix seconds. For example, a UTC time 10 s past the
             // epoch has Ticks 621355968100000000 and returns "10".
-            return ((time.Ticks - 621355968000000000L) / 10000000L).ToString();
+            return ((time.Ticks - 621355968000000000L) / TimeSpan.TicksPerSecond).ToString();
         }
 
         public static string Sha1(string s)
@@ -198,7 +198,7 @@ namespace WXJS_SDK
             // A cached ticket is returned without using the token argument at all.
             if (HttpContext.Current.Cache["RunWXTicket"] != null)
             {
-                return (string)HttpContext.Current.Cache["RunWXTicket"] as string;
+                return HttpContext.Current.Cache["RunWXTicket"] as string;
             }
             else
             {
@@ -240,7 +240,7 @@ namespace WXJS_SDK
             // other appId too.
             if (HttpContext.Current.Cache["RunWXToKen"] != null)
             {
-                return (string)HttpContext.Current.Cache["RunWXToKen"]as string;
+                return HttpContext.Current.Cache["RunWXToKen"] as string;
             }
             else
             {
@@ -273,12 +273,9 @@ namespace WXJS_SDK
         {
             try
             {
-                ASCIIEncoding encoding = new ASCIIEncoding();
-                string postData = paras;
-                byte[] data = null;
                 // The parameters are sent as the UTF-8 body of a form POST rather than in the
                 // query string.
-                data = System.Text.Encoding.UTF8.GetBytes(paras);
+                byte[] data = System.Text.Encoding.UTF8.GetBytes(paras);
 
                 HttpWebRequest req = WebRequest.Create(url) as HttpWebRequest;
                 req.Method = "POST";
@@ -301,7 +298,6 @@ namespace WXJS_SDK
              }
             catch (WebException ex)
             {
-                ex.StackTrace.ToString();
                 System.Diagnostics.Trace.WriteLine(ex.Message);          
                 // Only WebException is caught; other exceptions reach the caller.
                 return "-1";

@@ -18,7 +18,7 @@ namespace WebApplication
             entity = JSDKHelper.GetWXEntity(System.Configuration.ConfigurationManager.AppSettings["AppId"].ToString(), System.Configuration.ConfigurationManager.AppSettings["AppSecret"].ToString(), "https://shop.example/AppData/WebForm.aspx");
             // Replaces any Url the helper returned with the host name only, without scheme, port
             // or path.
-            entity.Url = Request.Url.Host.ToString();
+            entity.Url = Request.Url.Host;
         }
     }
 }
