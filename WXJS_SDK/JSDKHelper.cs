@@ -123,16 +123,16 @@ namespace WXJS_SDK
             {
                 // Copies the pairs before sorting them. The caller's dictionary is then cleared,
                 // so it is empty once this method returns.
-                List<KeyValuePair<string, string>> infoIds = new List<KeyValuePair<string, string>>(paraMap);
+                List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>(paraMap);
 
-                infoIds.Sort(delegate (KeyValuePair<string, string> s1, KeyValuePair<string, string> s2) {
+                pairs.Sort(delegate (KeyValuePair<string, string> s1, KeyValuePair<string, string> s2) {
                     // Ordinal position comes from string.CompareTo, which compares with the
                     // current culture's rules.
                     return s1.Key.CompareTo(s2.Key);
                 });
                 paraMap.Clear();
 
-                foreach (KeyValuePair<string, string> item in infoIds)
+                foreach (KeyValuePair<string, string> item in pairs)
                 { 
                     // Pairs with an empty key are dropped. Empty values are kept and produce key=
                     // with nothing after it.
@@ -212,13 +212,13 @@ namespace WXJS_SDK
                     Dictionary<object, object> values = JsonConvert.DeserializeObject<Dictionary<object, object>>(t_result);
                     if (values.ContainsKey("ticket"))
                     {
-                        string t_token = values["ticket"].ToString();
-                        if (t_token != "")
+                        string t_ticket = values["ticket"].ToString();
+                        if (t_ticket != "")
                         {
                             // Absolute expiry two hours from now, with no sliding window, so the
                             // entry drops out even while in use.
-                            HttpContext.Current.Cache.Add("RunWXTicket", t_token, null, System.DateTime.Now.AddHours(2), TimeSpan.Zero, System.Web.Caching.CacheItemPriority.Normal, null);
-                            return t_token;
+                            HttpContext.Current.Cache.Add("RunWXTicket", t_ticket, null, System.DateTime.Now.AddHours(2), TimeSpan.Zero, System.Web.Caching.CacheItemPriority.Normal, null);
+                            return t_ticket;
                         }
                     }
                 }
