@@ -190,6 +190,12 @@ namespace WXJS_SDK
             return builder.ToString();
         }
 
+        // The API's base address: WX_API_URL when set, the platform's own address otherwise.
+        private static string ApiUrl()
+        {
+            return Environment.GetEnvironmentVariable("WX_API_URL") ?? "https://api.weixin.qq.com";
+        }
+
         /// <summary>
         /// 获取微信Ticket 票缓存结果集
         /// </summary>
@@ -202,7 +208,7 @@ namespace WXJS_SDK
             }
             else
             {
-                string url = (Environment.GetEnvironmentVariable("WX_API_URL") ?? "https://api.weixin.qq.com") + "/cgi-bin/ticket/getticket";
+                string url = ApiUrl() + "/cgi-bin/ticket/getticket";
                 string paras = "access_token=" + token + "&type=jsapi";
                 string t_result = HttpRequestData(url, paras);
                 // "-1" is the marker HttpRequestData returns when the request throws a
@@ -234,7 +240,7 @@ namespace WXJS_SDK
         /// <returns></returns>
         public static string GetToKen(string appId, string secret)
         {
-            string url = (Environment.GetEnvironmentVariable("WX_API_URL") ?? "https://api.weixin.qq.com") + "/cgi-bin/token";
+            string url = ApiUrl() + "/cgi-bin/token";
             string paras = string.Format("grant_type={0}&appid={1}&secret={2}", "client_credential", appId, secret);
             // The cache is keyed only by name, so a token cached for one appId is returned for any
             // other appId too.
